@@ -1,0 +1,1 @@
+@echo This stands in for the TelleTro app. & pause
