@@ -25,6 +25,9 @@ namespace TelleTroServer
         private readonly int port;
         private readonly string dataFolder;
 
+        /// <summary>The X-TelleTro-Installation header of the last manifest request.</summary>
+        public string LastInstallationId { get; private set; }
+
         public StandInServer(int port, string dataFolder)
         {
             this.port = port;
@@ -71,7 +74,7 @@ namespace TelleTroServer
                 }
                 try
                 {
-                    byte[] body = Answer(context.Request.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray());
+                    byte[] body = Answer(context.Request);
                     context.Response.StatusCode = body == null ? 404 : 200;
                     if (body != null)
                     {
@@ -88,8 +91,9 @@ namespace TelleTroServer
         }
 
         /// <summary>The response body, or null for 404.</summary>
-        private byte[] Answer(string[] path)
+        private byte[] Answer(HttpListenerRequest request)
         {
+            string[] path = request.Url.AbsolutePath.Trim('/').Split('/').Select(Uri.UnescapeDataString).ToArray();
             if (path.Length == 2 && path[0] == "customers")
             {
                 foreach (string line in File.ReadAllLines(Path.Combine(dataFolder, "customers.txt")))
@@ -126,6 +130,7 @@ namespace TelleTroServer
             {
                 return null;
             }
+            LastInstallationId = request.Headers["X-TelleTro-Installation"];
             var manifest = new Dictionary<string, object>
             {
                 ["Version"] = release["Version"],
