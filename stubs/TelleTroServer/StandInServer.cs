@@ -106,7 +106,7 @@ namespace TelleTroServer
                 }
                 return null;
             }
-            string app = path.Length == 3 && path[1] == "desktop" && !path[0].StartsWith(".") ? Path.Combine(dataFolder, path[0]) : null;
+            string app = path.Length == 3 && path[1] == "desktop" ? Path.Combine(dataFolder, path[0]) : null;
             if (app == null || !File.Exists(Path.Combine(app, "release.txt")))
             {
                 return null;
