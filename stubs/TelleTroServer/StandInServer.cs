@@ -115,20 +115,20 @@ namespace TelleTroServer
                 .Select(line => line.Split('=', 2, StringSplitOptions.TrimEntries))
                 .Where(pair => pair.Length == 2)
                 .ToDictionary(pair => pair[0], pair => pair[1]);
-            byte[] package = Zip(Path.Combine(app, "files"));
             string packageName = "TelleTro-" + release["Version"] + ".zip";
             string launcher = Path.Combine(app, "launcher", "TelleTro.exe");
-            if (path[2] == packageName)
-            {
-                return package;
-            }
             if (path[2] == "TelleTro.exe")
             {
                 return File.Exists(launcher) ? File.ReadAllBytes(launcher) : null;
             }
-            if (path[2] != "manifest.json")
+            if (path[2] != packageName && path[2] != "manifest.json")
             {
                 return null;
+            }
+            byte[] package = Zip(Path.Combine(app, "files"));
+            if (path[2] == packageName)
+            {
+                return package;
             }
             LastInstallationId = request.Headers["X-TelleTro-Installation"];
             var manifest = new Dictionary<string, object>
