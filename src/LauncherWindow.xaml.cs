@@ -16,16 +16,16 @@ namespace CydaVan
         private readonly LauncherSettings settings;
         private readonly Updater updater;
         /// <summary>
-        /// Cleared by RunAsync after one use, so a Retry after an error goes back to the argument,
-        /// entered or saved ID instead of prompting again.
+        /// Cleared by RunAsync after one use, so a Retry after an error goes back to the entered,
+        /// argument or saved ID instead of prompting again.
         /// </summary>
         private bool forceCustomerPrompt;
         private readonly string customerIdArgument;
         /// <summary>Set while the customer prompt is waiting for the user to click OK.</summary>
         private TaskCompletionSource<string> customerIdEntered;
         /// <summary>
-        /// ID from the prompt, kept across Retry until the server accepts it, then cleared so later
-        /// runs read the saved file.
+        /// ID from the prompt, kept across Retry so it holds over the argument; once the server
+        /// accepts it, it is also the saved ID.
         /// </summary>
         private string enteredCustomerId;
 
@@ -76,9 +76,9 @@ namespace CydaVan
 
             // Loaded before the try so the offline fallback in the catch can use it.
             var state = LauncherState.Load();
-            // A forced prompt always allows switching; otherwise the argument, entered or saved ID is used.
+            // A forced prompt always allows switching; otherwise the entered, argument or saved ID is used.
             string customerId = forceCustomerPrompt ? null
-                                : (customerIdArgument ?? enteredCustomerId ?? ReadCustomerId());
+                                : (enteredCustomerId ?? customerIdArgument ?? ReadCustomerId());
             forceCustomerPrompt = false;
             if (string.IsNullOrWhiteSpace(customerId))
             {
@@ -118,7 +118,6 @@ namespace CydaVan
                         SelfInstaller.CreateCustomerShortcut(customerId);
                     }
                 }
-                enteredCustomerId = null;
 
                 // Update the installed launcher before updating the app itself.
                 if (SelfInstaller.IsRunningInstalledCopy && Updater.IsNewerLauncher(manifest))
@@ -140,8 +139,8 @@ namespace CydaVan
                         // Release the single-instance lock so the new copy starts cleanly.
                         App.ReleaseSingleInstance();
                         // The new launcher is started without arguments, so the customer ID
-                        // argument goes through SaveHandOff instead.
-                        CustomerIds.SaveHandOff(customerIdArgument);
+                        // argument, or the ID just entered, goes through SaveHandOff instead.
+                        CustomerIds.SaveHandOff(entered ? customerId : customerIdArgument);
                         Process.Start(new ProcessStartInfo(newLauncher) { UseShellExecute = false });
                         // The new launcher does the app update; this process stops here.
                         Close();
